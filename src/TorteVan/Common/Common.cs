@@ -147,4 +147,77 @@ namespace TorteVan.Common
     {
         ObjMappings<Tentity, Tmodel> mappings { get; set; }
     }
+
+    public enum Title
+    {
+        [Description("Mr")]
+        Mr,
+        [Description("Mrs")]
+        Mrs,
+        [Description("Miss")]
+        Miss,
+        [Description("Dr")]
+        Dr,
+        [Description("Prof")]
+        Prof
+    }
+
+    public enum PaidMonth
+    {
+        [Description("January")]
+        January,
+        [Description("February")]
+        February,
+        [Description("March")]
+        March,
+        [Description("April")]
+        April,
+        [Description("May")]
+        May,
+        [Description("June")]
+        June,
+        [Description("July")]
+        July,
+        [Description("August")]
+        August,
+        [Description("September")]
+        September,
+        [Description("October")]
+        October,
+        [Description("November")]
+        November,
+        [Description("December")]
+        December
+    }
+
+    /// <summary>
+    /// GetClassFee reads 0 as the admission fee and 1 as the monthly class fee.
+    /// </summary>
+    public enum StudentPaymentType
+    {
+        [Description("Admission Fee")]
+        AdmissionFee = 0,
+        [Description("Class Fee")]
+        ClassFee = 1
+    }
+
+    public enum StuCategory
+    {
+        [Description("Local")]
+        Local,
+        [Description("Foreign")]
+        Foreign
+    }
+
+    public enum SubjectCategory
+    {
+        [Description("Science")]
+        Science,
+        [Description("Commerce")]
+        Commerce,
+        [Description("Arts")]
+        Arts,
+        [Description("Technology")]
+        Technology
+    }
 }
