@@ -13,7 +13,7 @@ listening() { (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 1 120); do listening "$1" && return 0; sleep 1; done; echo "port $1 did not open" >&2; return 1; }
 
 if ! command -v mono >/dev/null || ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null \
-   || ! command -v pg_ctlcluster >/dev/null || ! python3 -c 'import aiosmtpd' 2>/dev/null; then
+   || ! command -v pg_ctlcluster >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mono-fastcgi-server4 nginx-light postgresql python3-aiosmtpd >/dev/null
 fi
@@ -23,7 +23,7 @@ dotnet build -nologo -v q -c Release stubs/SqlServer/SqlServer.csproj
 
 # PostgreSQL: Debian's cluster, with the application's login and database.
 CLUSTER=$(pg_lsclusters -h | awk 'NR==1{print $1" "$2}')
-pg_ctlcluster $CLUSTER start 2>/dev/null || true
+if ! listening 5432; then pg_ctlcluster $CLUSTER start && echo "$CLUSTER" >"$RUN/pg.started"; fi
 wait_port 5432
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='tortevan'\"" | grep -q 1 \
   || su postgres -c "psql -qc \"CREATE ROLE tortevan LOGIN PASSWORD 'tortevan'\""
@@ -39,7 +39,7 @@ fi
 
 # Mail from the lecturer payments is received here and written to .run/mail.log.
 if ! listening 2525; then
-  nohup python3 -m aiosmtpd -n -l 127.0.0.1:2525 >"$RUN/mail.log" 2>&1 & echo $! >"$RUN/mail.pid"
+  nohup /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525 >"$RUN/mail.log" 2>&1 & echo $! >"$RUN/mail.pid"
   wait_port 2525
 fi
 

@@ -5,14 +5,17 @@ namespace System.Linq.Dynamic
 {
     public static class DynamicQueryable
     {
+        // The classic parser allowed ToString() on any value, as in "RoleID.ToString()".
+        private static readonly ParsingConfig Config = new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true };
+
         public static IQueryable<T> Where<T>(this IQueryable<T> source, string predicate, params object[] values)
         {
-            return DynamicQueryableExtensions.Where(source, predicate, values);
+            return DynamicQueryableExtensions.Where(source, Config, predicate, values);
         }
 
         public static IQueryable<T> OrderBy<T>(this IQueryable<T> source, string ordering)
         {
-            return DynamicQueryableExtensions.OrderBy(source, ordering);
+            return DynamicQueryableExtensions.OrderBy(source, Config, ordering);
         }
     }
 }

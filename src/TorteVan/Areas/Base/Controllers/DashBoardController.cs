@@ -367,7 +367,7 @@ namespace TorteVan.Areas.Base.Controllers
         {
             // Paid amounts are summed per registration and then over all registrations. The total
             // is rounded to 2 decimal places, so 1234.567 becomes 1234.57.
-            return Math.Round(db.ClassRegistrations.Select(x => x.StudentPaymentDetails.Where(y => y.Paid).Sum(y => y.Amount)).Sum(), 2);
+            return Math.Round(db.ClassRegistrations.Select(x => x.StudentPaymentDetails.Where(y => y.Paid).Sum(y => (decimal?)y.Amount)).Sum() ?? 0, 2);
         }
 
         public int GetClassCount()

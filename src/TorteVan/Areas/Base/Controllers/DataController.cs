@@ -420,7 +420,11 @@ namespace TorteVan.Areas.Base.Controllers
 
                 if (!filter.IsBlank())
                 {
-                    classes = classes.Where(searchForKey ? "ClassID.ToString().Contains(@0)" : "(ClassCode+Description+Subject.Name+Category.ToEnumChar()+Type.ToEnumChar()+Lecturer.Initials+Lecturer.FirstName+Lecturer.LastName).ToLower().Contains(@0)", filter.ToLower());
+                    // The database cannot run ToEnumChar, so the category and type descriptions are
+                    // matched here and passed as lists of values.
+                    var categories = Enum.GetValues(typeof(Common.ClassCategory)).Cast<Common.ClassCategory>().Where(x => x.ToEnumChar().ToLower().Contains(filter.ToLower())).ToList();
+                    var types = Enum.GetValues(typeof(Common.ClassType)).Cast<Common.ClassType>().Where(x => x.ToEnumChar().ToLower().Contains(filter.ToLower())).ToList();
+                    classes = classes.Where(searchForKey ? "ClassID.ToString().Contains(@0)" : "(ClassCode+Description+Subject.Name+Lecturer.Initials+Lecturer.FirstName+Lecturer.LastName).ToLower().Contains(@0) || @1.Contains(Category) || @2.Contains(Type)", filter.ToLower(), categories, types);
                 }
 
                 //here we exlude some records
@@ -455,10 +459,10 @@ namespace TorteVan.Areas.Base.Controllers
                 {
                     { "ClassID", nameof(Class.ClassID) },
                     { "Class_Code", nameof(Class.ClassCode) },
-                    { "Lecturer", "Lecturer.Initials + ' ' + Lecturer.FirstName + ' ' + Lecturer.LastName" },
+                    { "Lecturer", "Lecturer.Initials + \" \" + Lecturer.FirstName + \" \" + Lecturer.LastName" },
                     { "Subject", $"{nameof(Class.Subject)}.{nameof(Subject.Name)}" },
-                    { "Category", $"{nameof(Class.Category)}.ToEnumChar()" },
-                    { "Type", $"{nameof(Class.Type)}.ToEnumChar()" },
+                    { "Category", nameof(Class.Category) },
+                    { "Type", nameof(Class.Type) },
                     { "Description", nameof(Class.Description) }
 
 

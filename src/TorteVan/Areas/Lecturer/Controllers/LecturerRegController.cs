@@ -128,7 +128,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public ActionResult Edit([Bind(Include = "LecturerID,Title,Initials,FirstName,LastName,Address,NICNo,ContactNo,Email")] LecturerVM lecturerVM)
+        public ActionResult Edit([Bind(Include = "LecturerID,Title,Initials,FirstName,LastName,Address,NICNo,ContactNo,Email,RowVersion")] LecturerVM lecturerVM)
         {
             byte[] timestamp = null;
 

@@ -139,6 +139,7 @@ namespace TorteVan.Areas.Student.Controllers
                 classRegVM.PaymentReceiptNo = hasRow.PaymentReceiptNo;
                 classRegVM.TotalAmount = Math.Round(hasRow.TotalAmount, 2);
                 classRegVM.Remark = hasRow.Remark;
+                classRegVM.RowVersion = hasRow.RowVersion;
             }
 
 
@@ -169,6 +170,7 @@ namespace TorteVan.Areas.Student.Controllers
             classRegVM.PaymentReceiptNo = prevHdr.PaymentReceiptNo;
             classRegVM.TotalAmount = Math.Round(prevHdr.TotalAmount, 2);
             classRegVM.Remark = prevHdr.Remark;
+            classRegVM.RowVersion = prevHdr.RowVersion;
 
             Session[sskCrtdObj] = classRegVM;
 
