@@ -16,6 +16,8 @@ namespace TorteVan.Tests
             ("Address", address), ("NICNo", "NIC" + first), ("ContactNo", "0771234567"), ("Email", first + "@example.com")
         };
 
+        private static string Money(int x) => x.ToString("N2", CultureInfo.InvariantCulture);
+
         private static string RowVersion(string html) => Regex.Match(html, "name=\"RowVersion\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
 
         private static async Task<JsonElement> Json(App app, string path, params (string, object)[] fields)
@@ -23,9 +25,6 @@ namespace TorteVan.Tests
 
         private static async Task<List<JsonElement>> Rows(App app, string lookup, params (string, object)[] fields)
             => (await Json(app, "/Base/Data/" + lookup, fields.Append(("pageSize", 100)).ToArray())).GetProperty("rows").EnumerateArray().ToList();
-
-        private static async Task<int> Id(App app, string lookup, string filter, string key)
-            => (await Rows(app, lookup, ("filter", filter))).Single().GetProperty(key).GetInt32();
 
         /// <summary>Registers a lecturer with a rate for each subject and answers its id.</summary>
         private static async Task<int> Register(App app, string first, params int[] subjects)
@@ -37,7 +36,7 @@ namespace TorteVan.Tests
                 Assert.Contains("ChildIndex", res.GetProperty("Url").GetString());
             }
             Assert.Equal(HttpStatusCode.Redirect, (await app.Post(Reg + "Create", Lecturer(first))).StatusCode);
-            return await Id(app, "GetLecturer", first.ToLower(), "LecturerID");
+            return (await Rows(app, "GetLecturer", ("filter", first.ToLower()))).Single().GetProperty("LecturerID").GetInt32();
         }
 
         private static async Task<List<int>> Subjects(App app) => (await Rows(app, "GetSubject")).Select(r => r.GetProperty("SubjectID").GetInt32()).ToList();
@@ -52,8 +51,8 @@ namespace TorteVan.Tests
 
             var details = await app.Page(Reg + "Details/" + id);
             Assert.Contains(first, details);
-            Assert.Contains((1000 + s[0]).ToString("N2", CultureInfo.InvariantCulture), details);
-            Assert.Contains((1000 + s[1]).ToString("N2", CultureInfo.InvariantCulture), details);
+            Assert.Contains(Money(1000 + s[0]), details);
+            Assert.Contains(Money(1000 + s[1]), details);
             Assert.Contains(first, await app.Page(Reg + "?sortBy=FirstName&inReverse=true&pageSize=1000"));
 
             // Edit: the first rate changed, the second removed, a third added.
@@ -73,7 +72,7 @@ namespace TorteVan.Tests
             Assert.Contains("9 New Road", details);
             Assert.Contains("777.00", details);
             Assert.Contains("888.00", details);
-            Assert.DoesNotContain((1000 + s[1]).ToString("N2", CultureInfo.InvariantCulture), details);
+            Assert.DoesNotContain(Money(1000 + s[1]), details);
 
             var deleted = await app.Post(Reg + "Delete", ("LecturerID", id), ("RowVersion", RowVersion(details)));
             Assert.Equal(HttpStatusCode.Redirect, deleted.StatusCode);
