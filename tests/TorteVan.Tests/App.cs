@@ -46,13 +46,5 @@ namespace TorteVan.Tests
 
         /// <summary>A unique suffix of letters only, for names the validation rules allow.</summary>
         public static string Unique() => new string(Guid.NewGuid().ToString("N").Select(c => (char)('a' + c % 26)).Take(8).ToArray());
-
-        /// <summary>The fields of a valid new student with a unique RFID.</summary>
-        public static (string, object)[] Student(string rfid = null) => new (string, object)[]
-        {
-            ("StudentID", 0), ("RFID", rfid ?? "RF" + Unique()), ("Initials", "A.B."), ("FirstName", "Nimal"), ("LastName", "Perera"),
-            ("Gender", "Male"), ("DateOfBirth", "2010-05-01"), ("Address", "1 Main Street"), ("GuardianName", "Sunil Perera"),
-            ("ContactNo", "0712345678"), ("SchoolName", "Royal College"), ("StudCategory", "Local")
-        };
     }
 }

@@ -27,9 +27,7 @@ namespace TorteVan.Tests
 
             var classes = JsonDocument.Parse(await app.PostText("/Base/Data/GetClass", ("pageSize", 100))).RootElement.GetProperty("rows");
             var theory = classes.EnumerateArray().First(c => c.GetProperty("Type").GetString() == "Theory").GetProperty("ClassID").GetInt32();
-            await app.Page("/Student/StudentReg/Create");
-            await app.Post("/Student/StudentReg/ChildCreate", ("ClassRegID", 0), ("ClassID", theory), ("StudentID", 0));
-            Assert.Equal(302, (int)(await app.Post("/Student/StudentReg/Create", App.Student())).StatusCode);
+            await StudentTests.Register(app, "D" + App.Unique(), theory);
 
             var after = await Read(app);
             Assert.Equal(before.Students + 1, after.Students);

@@ -111,7 +111,7 @@ namespace TorteVan.Tests
             => app.PostText(Pay + "ChildCreate", ("LecPayDetailsID", 0), ("LecPaymentID", payment), ("LecturerRateID", 0), ("ClassID", cls),
                 ("MonthForPay", month), ("LectureRate", 100), ("PaidStudentCount", 3), ("Amount", amount));
 
-        private static async Task<(int Id, string Receipt)> CreatePayment(App app)
+        internal static async Task<(int Id, string Receipt)> CreatePayment(App app)
         {
             var (lecturer, classes) = await LecturerWithClasses(app);
             await app.Page(Pay + "Create");

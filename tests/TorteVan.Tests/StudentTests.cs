@@ -32,7 +32,7 @@ namespace TorteVan.Tests
             => await app.PostText(Reg + "ChildCreate", ("ClassRegID", 0), ("StudentID", studentId), ("ClassID", classId));
 
         /// <summary>Registers a student with the given classes the way the Create page does; returns the new StudentID.</summary>
-        static async Task<int> Register(App app, string rfid, params int[] classIds)
+        internal static async Task<int> Register(App app, string rfid, params int[] classIds)
         {
             await app.Page(Reg + "Create");
             await app.Page(Reg + "ChildIndex/0?isToEdit=true");
@@ -41,11 +41,11 @@ namespace TorteVan.Tests
             return Id(await app.Page("/Student/StudentReg?sortBy=StudentID&inReverse=true&pageSize=100"), rfid + "</td>.*?Details/(\\d+)");
         }
 
-        static async Task<string> AddFee(App app, int classRegId, string type, string month, decimal amount, int id = 0)
+        internal static async Task<string> AddFee(App app, int classRegId, string type, string month, decimal amount, int id = 0)
             => await app.PostText(Reg + (id == 0 ? "ChildPaymentCreate" : "ChildPaymentEdit"), ("StudPayDetailsID", id), ("ClassRegID", classRegId), ("Type", type), ("PaidMonth", month), ("Amount", amount));
 
         /// <summary>A new student with one class, and the Payments page of that registration opened; returns (StudentID, ClassRegID).</summary>
-        static async Task<(int, int)> OpenPayments(App app)
+        internal static async Task<(int, int)> OpenPayments(App app)
         {
             var sid = await Register(app, "R" + App.Unique(), (await Classes(app))[0].Id);
             var cr = Id(await app.Page(Reg + "Details/" + sid), "PaymentDetails/(\\d+)");
