@@ -169,5 +169,22 @@ namespace TorteVan.Tests
             Assert.Contains("modified by another user", html);
             Assert.Contains("A.B. Kamal Perera", await app.Page(Reg + "Details/" + id));
         }
+
+        [Fact]
+        public async Task PaymentsListSortsThroughTheMappings()
+        {
+            var app = new App();
+            await Register(app, "R" + App.Unique(), (await Classes(app))[0].Id);
+            async Task<List<string>> Column(string query, int column) => Regex.Matches(await app.Page("/Student/StudentPayments?" + query),
+                "<tr><td>(.*?)</td><td>(.*?)</td><td>(.*?)</td>").Select(m => m.Groups[column].Value).ToList();
+
+            // StudentName and ClassCode are mapped from the student and the class; an unknown key keeps the default.
+            var names = await Column("pageSize=1000", 1);
+            Assert.Equal(names.OrderBy(x => x, System.StringComparer.Ordinal), names);
+            Assert.Equal(names, await Column("pageSize=1000&sortBy=Nope", 1));
+            var codes = await Column("pageSize=1000&sortBy=ClassCode&inReverse=true", 3);
+            Assert.Equal(codes.OrderByDescending(x => x, System.StringComparer.Ordinal), codes);
+            Assert.Equal(names.Take(1), await Column("pageSize=1&startIndex=100000", 1));
+        }
     }
 }
