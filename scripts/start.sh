@@ -13,7 +13,7 @@ listening() { (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 1 120); do listening "$1" && return 0; sleep 1; done; echo "port $1 did not open" >&2; return 1; }
 
 if ! command -v mono >/dev/null || ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null \
-   || ! command -v pg_ctlcluster >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
+   || ! compgen -G '/usr/lib/postgresql/*/bin/postgres' >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mono-fastcgi-server4 nginx-light postgresql python3-aiosmtpd >/dev/null
 fi
