@@ -34,8 +34,12 @@ namespace TorteVan.Common
                 StartIndex = 0;
             }
 
-            var sortKey = SortKey<TEntity>(SortBy) ?? SortKey<TEntity>(defaultSortBy);
-            SortBy = SortBy.IsBlank() || SortKey<TEntity>(SortBy) == null ? defaultSortBy : SortBy;
+            var sortKey = SortKey<TEntity>(SortBy);
+            if (sortKey == null)
+            {
+                SortBy = defaultSortBy;
+                sortKey = SortKey<TEntity>(defaultSortBy);
+            }
 
             var ordered = qry.Provider.CreateQuery<TEntity>(Expression.Call(typeof(Queryable), InReverse ? "OrderByDescending" : "OrderBy",
                 new[] { typeof(TEntity), sortKey.ReturnType }, qry.Expression, Expression.Quote(sortKey)));
