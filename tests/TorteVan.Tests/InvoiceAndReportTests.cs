@@ -15,12 +15,15 @@ namespace TorteVan.Tests
             return text;
         }
 
-        /// <summary>The report's PDF for a range from today to tomorrow, and for a range in the year 2000.</summary>
+        /// <summary>The report's PDF for the form's own range (required dates, ending today), and for a range in the year 2000.</summary>
         private static async Task<(string Now, string Past)> Report(App app, string name)
         {
             var path = "/Report/Report/" + name;
-            await app.Page(path);
-            var now = await Pdf(await app.Post(path, ("FromDate", DateTime.Today.ToString("yyyy-MM-dd")), ("ToDate", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"))));
+            var form = await app.Page(path);
+            Assert.Contains("href=\"/Lecturer/LecturerReg\"", form);
+            string Date(string field) => Regex.Match(form, $"name=\"{field}\" required=\"required\" type=\"date\" value=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Date("ToDate"));
+            var now = await Pdf(await app.Post(path, ("FromDate", Date("FromDate")), ("ToDate", Date("ToDate"))));
             var past = await Pdf(await app.Post(path, ("FromDate", "2000-01-01"), ("ToDate", "2000-12-31")));
             return (now, past);
         }

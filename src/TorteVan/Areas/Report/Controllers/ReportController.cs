@@ -18,11 +18,9 @@ namespace TorteVan.Areas.Report.Controllers
         public ActionResult StudentsPaymentReport()
         {
             ReportVM reportVM = new ReportVM();
-            // Defaults the range to the first of the current month through today, both at
-            // midnight.
+            // Defaults the range to the first of the current month through today; the POST
+            // covers the whole of the To Date.
             reportVM.FromDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            // Today at midnight, not DateTime.Now: payments later today fall outside an inclusive
-            // BETWEEN that ends at 00:00.
             reportVM.ToDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
             return View(reportVM);
         }
@@ -32,9 +30,9 @@ namespace TorteVan.Areas.Report.Controllers
         public ActionResult StudentsPaymentReport([Bind(Include = "FromDate,ToDate")] ReportVM reportVM)
         {
             SqlConnection sqlConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["DefaultConnection"].ConnectionString);
-            // BETWEEN is inclusive at both ends. A student with several class registrations
-            // repeats every payment once per class, so row totals can count one payment more than
-            // once.
+            // BETWEEN is inclusive at both ends, so @ToDate is the To Date's last datetime value,
+            // 23:59:59.997. A student with several class registrations repeats every payment once
+            // per class, so row totals can count one payment more than once.
             string sql = @"SELECT Classes.ClassCode, Students.RFID, (Students.FirstName+' '+Students.LastName) as StudentName , StudentPayments.PaymentReceiptNo, Convert(decimal(18,2),StudentPayments.TotalAmount) as TotalAmount, StudentPayments.PaidDate FROM Classes INNER JOIN ClassRegistrations ON Classes.ClassID = ClassRegistrations.ClassID INNER JOIN Students ON ClassRegistrations.StudentID = Students.StudentID INNER JOIN StudentPayments ON Students.StudentID = StudentPayments.StudentID WHERE StudentPayments.PaidDate BETWEEN @FromDate AND @ToDate";
 
 
@@ -46,7 +44,7 @@ namespace TorteVan.Areas.Report.Controllers
             adapter.SelectCommand.Parameters["@FromDate"].Value = reportVM.FromDate;
 
             adapter.SelectCommand.Parameters.Add("@ToDate", SqlDbType.DateTime);
-            adapter.SelectCommand.Parameters["@ToDate"].Value = reportVM.ToDate;
+            adapter.SelectCommand.Parameters["@ToDate"].Value = reportVM.ToDate.AddDays(1).AddMilliseconds(-3);
 
             // Fill opens and closes the connection itself when it is not already open.
             adapter.Fill(dataTable);
@@ -104,7 +102,7 @@ namespace TorteVan.Areas.Report.Controllers
             adapter.SelectCommand.Parameters["@FromDate"].Value = reportVM.FromDate;
 
             adapter.SelectCommand.Parameters.Add("@ToDate", SqlDbType.DateTime);
-            adapter.SelectCommand.Parameters["@ToDate"].Value = reportVM.ToDate;
+            adapter.SelectCommand.Parameters["@ToDate"].Value = reportVM.ToDate.AddDays(1).AddMilliseconds(-3);
 
             adapter.Fill(dataTable);
             sqlConnection.Close();
