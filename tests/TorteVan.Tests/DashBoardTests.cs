@@ -37,5 +37,26 @@ namespace TorteVan.Tests
             Assert.Equal(Data(before.Charts[4], 0) + 1, Data(after.Charts[4], 0));
             Assert.Equal(Data(before.Charts[0], 1), Data(after.Charts[0], 1));
         }
+
+        /// <summary>The students-per-lecturer chart's bars: a lecturer's first name and its count.</summary>
+        private static async Task<List<(string Name, int Count)>> LecturerBars(App app)
+        {
+            var chart = (await Read(app)).Charts[3];
+            return chart.GetProperty("data").GetProperty("labels").EnumerateArray().Select((l, i) => (l.GetString(), Data(chart, i))).ToList();
+        }
+
+        [Fact]
+        public async Task LecturerWithAnExistingFirstNameAndNoClassesCountsNoStudents()
+        {
+            var app = new App();
+            var cls = JsonDocument.Parse(await app.PostText("/Base/Data/GetClass")).RootElement.GetProperty("rows")[0].GetProperty("ClassID").GetInt32();
+            await StudentTests.Register(app, "D" + App.Unique(), cls);
+            var bars = await LecturerBars(app);
+            var name = bars.First(b => b.Count > 0).Name;
+            var expected = bars.Where(b => b.Name == name).Select(b => b.Count).Append(0).OrderBy(c => c).ToList();
+
+            await LecturerTests.Register(app, name);
+            Assert.Equal(expected, (await LecturerBars(app)).Where(b => b.Name == name).Select(b => b.Count).OrderBy(c => c).ToList());
+        }
     }
 }

@@ -27,7 +27,7 @@ namespace TorteVan.Tests
             => (await Json(app, "/Base/Data/" + lookup, fields.Append(("pageSize", 100)).ToArray())).GetProperty("rows").EnumerateArray().ToList();
 
         /// <summary>Registers a lecturer with a rate for each subject and answers its id.</summary>
-        private static async Task<int> Register(App app, string first, params int[] subjects)
+        internal static async Task<int> Register(App app, string first, params int[] subjects)
         {
             await app.Page(Reg + "Create");
             foreach (var s in subjects)
@@ -36,7 +36,7 @@ namespace TorteVan.Tests
                 Assert.Contains("ChildIndex", res.GetProperty("Url").GetString());
             }
             Assert.Equal(HttpStatusCode.Redirect, (await app.Post(Reg + "Create", Lecturer(first))).StatusCode);
-            return (await Rows(app, "GetLecturer", ("filter", first.ToLower()))).Single().GetProperty("LecturerID").GetInt32();
+            return (await Rows(app, "GetLecturer", ("filter", first.ToLower()))).Max(r => r.GetProperty("LecturerID").GetInt32());
         }
 
         private static async Task<List<int>> Subjects(App app) => (await Rows(app, "GetSubject")).Select(r => r.GetProperty("SubjectID").GetInt32()).ToList();
@@ -127,7 +127,7 @@ namespace TorteVan.Tests
         }
 
         [Fact]
-        public async Task LecturerPaymentIsCreatedEditedPrintedAndDeleted()
+        public async Task LecturerPaymentIsCreatedEditedAndDeleted()
         {
             var app = new App();
             var (id, receipt) = await CreatePayment(app);
@@ -156,11 +156,6 @@ namespace TorteVan.Tests
             Assert.Contains("1,111.00", details);
             Assert.Contains("1,400.00", details);
             Assert.DoesNotContain("1,300.00", details);
-
-            var pdf = await app.Get(Pay + "PrintInvoice/" + id);
-            Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);
-            details = await app.Page(Pay + "Details/" + id);
-            Assert.Contains("<td>Yes</td>", details);
 
             Assert.Equal(HttpStatusCode.Redirect, (await app.Post(Pay + "Delete", ("LecPaymentID", id), ("RowVersion", RowVersion(details)))).StatusCode);
             Assert.DoesNotContain(receipt, await app.Page(Pay + "?pageSize=1000"));

@@ -209,15 +209,16 @@ namespace TorteVan.Areas.Base.Controllers
             var classlist = db.Classes.ToList();
 
             // Labels are lecturer first names in the order the database returns them. The counts
-            // below are added in the same order, one per name.
-            var xmonth = db.Lecturers.Select(x => x.FirstName).ToList();
+            // below are added in the same order, one per lecturer.
+            var lecturers = db.Lecturers.Select(x => new { x.LecturerID, x.FirstName }).ToList();
+            var xmonth = lecturers.Select(x => x.FirstName).ToList();
 
             var y = new List<int>();
-            foreach (var item in xmonth)
+            foreach (var item in lecturers)
             {
-                // Registrations are matched to a lecturer through the first name on the class's
-                // lecturer, not through an id.
-                y.Add(db.ClassRegistrations.Where(x => x.Class.Lecturer.FirstName == item).Count());
+                // Registrations are matched to a lecturer through the id of the class's lecturer,
+                // so two lecturers with one first name keep their own counts.
+                y.Add(db.ClassRegistrations.Where(x => x.Class.LecturerID == item.LecturerID).Count());
             }
             // The extra 0 goes after the lecturer counts, so data has one entry more than the
             // number of lecturer names.
