@@ -14,9 +14,7 @@ namespace TorteVan.Tests
     /// </summary>
     public class App
     {
-        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("TORTEVAN_URL") ?? "http://127.0.0.1:8080";
-
-        public HttpClient Client { get; } = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
+        public HttpClient Client { get; } = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri("http://127.0.0.1:8080") };
 
         private string token;
 
