@@ -7,7 +7,6 @@ cd "$(dirname "$0")/.."
 ROOT=$(pwd)
 RUN=$ROOT/.run
 mkdir -p "$RUN"
-export MONO_IOMAP=all
 
 listening() { (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 1 120); do listening "$1" && return 0; sleep 1; done; echo "port $1 did not open" >&2; return 1; }
