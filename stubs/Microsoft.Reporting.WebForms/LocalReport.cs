@@ -64,17 +64,7 @@ namespace Microsoft.Reporting.WebForms
                         var pr = o.GetType().GetProperty(c);
                         return pr == null ? "#Error" : pr.GetValue(o);
                     }));
-                var data = rows.Select(g => cols.Select(g).ToArray()).ToList();
-                var lines = data.Select(r => r.Select(Fmt).ToArray()).ToList();
-                var total = new string[fields.Length];
-                for (int i = 0; i < fields.Length; i++)
-                    if ((fields[i] == "Amount" || fields[i] == "TotalAmount") && data.All(r => r[i] is decimal || r[i] == null || r[i] is DBNull))
-                        total[i] = Fmt(data.Sum(r => r[i] is decimal d ? d : 0m));
-                if (total.Any(x => x != null))
-                {
-                    total[0] = total[0] == null ? "Total" : "Total " + total[0];
-                    lines.Add(total);
-                }
+                var lines = rows.Select(g => cols.Select(g).Select(Fmt).ToArray()).ToList();
                 pdf.Line("", 6, false);
                 pdf.Line(name, 11, true);
                 pdf.Table(fields, lines);
