@@ -82,9 +82,6 @@ static class Tds
                         else { w.Write([(byte)(req == 7 ? 9 : 10), 0, 8]); w.Write(old); }
                         Done(w, 0xFD, 0, 0, -1);
                         break;
-                    case 0x06:
-                        Done(w, 0xFD, 0x20, 0, -1);
-                        break;
                     default:
                         throw new IOException("unknown packet type " + type);
                 }
@@ -148,12 +145,8 @@ static class Tds
 
     static void Rpc(byte[] m, Session s, BinaryWriter w)
     {
-        int p = Skip(m);
-        int nl = BitConverter.ToUInt16(m, p); p += 2;
-        string proc = "";
-        if (nl == 0xFFFF) { proc = BitConverter.ToUInt16(m, p) == 10 ? "sp_executesql" : "#" + BitConverter.ToUInt16(m, p); p += 2; }
-        else { proc = Encoding.Unicode.GetString(m, p, nl * 2); p += nl * 2; }
-        p += 2;
+        // The procedure is named by its id (0xFFFF, then 10: sp_executesql), then two option bytes.
+        int p = Skip(m) + 6;
         var vals = new List<(string, object, NpgsqlDbType)>();
         while (p < m.Length && m[p] != 0xFF && m[p] != 0x80)
         {
@@ -163,15 +156,9 @@ static class Tds
             var (v, t) = Val(m, ref p);
             vals.Add((name, v, t));
         }
-        if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || vals.Count == 0 || vals[0].Item2 is not string sql)
-        {
-            Session.Error(w, new Exception("Could not find stored procedure '" + proc + "'."));
-            Done(w, 0xFE, 2, 0, -1);
-            return;
-        }
         var ps = new Dictionary<string, (object, NpgsqlDbType)>(StringComparer.OrdinalIgnoreCase);
         foreach (var (name, v, t) in vals.Skip(2)) ps[name] = (v, t);
-        if (s.Run(sql, ps, w, true)) { w.Write((byte)0x79); w.Write(0); Done(w, 0xFE, 0, 0, -1); }
+        if (s.Run((string)vals[0].Item2, ps, w, true)) { w.Write((byte)0x79); w.Write(0); Done(w, 0xFE, 0, 0, -1); }
         else Done(w, 0xFE, 2, 0, -1);
     }
 
@@ -181,21 +168,20 @@ static class Tds
         int ml, l;
         switch (ty)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F:
+            case 0x26: case 0x68: case 0x6F:
                 ml = m[p++]; l = m[p++];
-                var t = ty switch { 0x68 => NpgsqlDbType.Boolean, 0x6D => NpgsqlDbType.Double, 0x6F => NpgsqlDbType.Timestamp, _ => ml == 8 ? NpgsqlDbType.Bigint : ml == 4 ? NpgsqlDbType.Integer : NpgsqlDbType.Smallint };
+                var t = ty switch { 0x68 => NpgsqlDbType.Boolean, 0x6F => NpgsqlDbType.Timestamp, _ => ml == 8 ? NpgsqlDbType.Bigint : ml == 4 ? NpgsqlDbType.Integer : NpgsqlDbType.Smallint };
                 object v = DBNull.Value;
                 if (l > 0)
                     v = ty switch
                     {
                         0x68 => m[p] != 0,
-                        0x6D => l == 4 ? BitConverter.ToSingle(m, p) : BitConverter.ToDouble(m, p),
                         0x6F => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, p)).AddTicks((long)Math.Round(BitConverter.ToUInt32(m, p + 4) * 100000m / 3m)),
                         _ => l == 8 ? BitConverter.ToInt64(m, p) : l == 4 ? (object)BitConverter.ToInt32(m, p) : l == 2 ? BitConverter.ToInt16(m, p) : (short)m[p]
                     };
                 p += l;
                 return (v, t);
-            case 0x6A: case 0x6C:
+            case 0x6C:
                 p++; p++; int sc = m[p++]; l = m[p++];
                 if (l == 0) return (DBNull.Value, NpgsqlDbType.Numeric);
                 var big = new BigInteger(m.AsSpan(p + 1, l - 1), true);
@@ -203,17 +189,17 @@ static class Tds
                 var dv = m[p] == 0 ? -d : d;
                 p += l;
                 return (dv, NpgsqlDbType.Numeric);
-            case 0x2A: case 0x28:
-                sc = ty == 0x2A ? m[p++] : 0; l = m[p++];
+            case 0x2A:
+                sc = m[p++]; l = m[p++];
                 if (l == 0) return (DBNull.Value, NpgsqlDbType.Timestamp);
                 long tm = 0;
-                for (int i = l - 4; i >= 0 && ty == 0x2A; i--) tm = tm * 256 + m[p + i];
+                for (int i = l - 4; i >= 0; i--) tm = tm * 256 + m[p + i];
                 int days = m[p + l - 3] | m[p + l - 2] << 8 | m[p + l - 1] << 16;
                 p += l;
                 return (DateTime.MinValue.AddDays(days).AddTicks(tm * (long)Math.Pow(10, 7 - sc)), NpgsqlDbType.Timestamp);
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
+            case 0xE7: case 0xAD:
                 ml = BitConverter.ToUInt16(m, p); p += 2;
-                bool bin = ty is 0xA5 or 0xAD;
+                bool bin = ty == 0xAD;
                 if (!bin) p += 5;
                 byte[] raw = null;
                 if (ml == 0xFFFF)
@@ -232,20 +218,11 @@ static class Tds
                     l = BitConverter.ToUInt16(m, p); p += 2;
                     if (l != 0xFFFF) { raw = m[p..(p + l)]; p += l; }
                 }
-                return Blob(raw, bin, ty is 0xE7 or 0xEF);
-            case 0x63: case 0x23: case 0x22:
-                p += ty == 0x22 ? 4 : 9;
-                l = BitConverter.ToInt32(m, p); p += 4;
-                raw = null;
-                if (l >= 0) { raw = m[p..(p + l)]; p += l; }
-                return Blob(raw, ty == 0x22, ty == 0x63);
+                return bin ? (raw ?? (object)DBNull.Value, NpgsqlDbType.Bytea)
+                    : (raw == null ? DBNull.Value : Encoding.Unicode.GetString(raw), NpgsqlDbType.Text);
         }
         throw new NotSupportedException("parameter type 0x" + ty.ToString("X2"));
     }
-
-    static (object, NpgsqlDbType) Blob(byte[] raw, bool bin, bool uni) =>
-        bin ? (raw ?? (object)DBNull.Value, NpgsqlDbType.Bytea)
-            : (raw == null ? DBNull.Value : (uni ? Encoding.Unicode : Encoding.Latin1).GetString(raw), NpgsqlDbType.Text);
 
     public static int Result(BinaryWriter w, NpgsqlDataReader rd, Stmt st)
     {
@@ -258,28 +235,24 @@ static class Tds
         w.Write((byte)0x81); w.Write((ushort)n);
         for (int i = 0; i < n; i++)
         {
+            // Counts come back from PostgreSQL as bigint and are sent as int.
             var ft = rd.GetFieldType(i);
-            var vals = rows.Select(r => r[i]).Where(v => v is not DBNull);
-            kind[i] = ft == typeof(int) || ft == typeof(short) || (ft == typeof(long) && vals.All(v => (long)v is >= int.MinValue and <= int.MaxValue)) ? 'i'
-                : ft == typeof(long) ? 'l' : ft == typeof(bool) ? 'b' : ft == typeof(decimal) ? 'd' : ft == typeof(DateTime) ? 't'
-                : ft == typeof(double) || ft == typeof(float) ? 'f' : ft == typeof(byte[]) ? 'x'
-                : vals.Any(v => v.ToString().Length > 4000) ? 'S' : 's';
+            kind[i] = ft == typeof(int) || ft == typeof(long) ? 'i' : ft == typeof(bool) ? 'b' : ft == typeof(decimal) ? 'd'
+                : ft == typeof(DateTime) ? 't' : ft == typeof(byte[]) ? 'x' : 's';
             if (kind[i] == 'd')
-                scale[i] = (byte)Math.Min(38, schema[i].NumericScale is int k and >= 0 and < 1000 ? k : vals.Select(v => (int)((decimal)v).Scale).DefaultIfEmpty(0).Max());
+                scale[i] = (byte)Math.Min(38, schema[i].NumericScale is int k and >= 0 and < 1000 ? k
+                    : rows.Select(r => r[i]).OfType<decimal>().Select(v => (int)v.Scale).DefaultIfEmpty(0).Max());
             w.Write(0); w.Write((ushort)1);
             switch (kind[i])
             {
                 case 'i': w.Write([0x26, 4]); break;
-                case 'l': w.Write([0x26, 8]); break;
                 case 'b': w.Write([0x68, 1]); break;
                 case 'd': w.Write([0x6C, 17, 38, scale[i]]); break;
                 case 't': w.Write([0x2A, 7]); break;
-                case 'f': w.Write([0x6D, 8]); break;
                 case 'x': w.Write((byte)0xA5); w.Write((ushort)8000); break;
-                default: w.Write((byte)0xE7); w.Write((ushort)(kind[i] == 'S' ? 0xFFFF : 8000)); w.Write(Collation); break;
+                default: w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(Collation); break;
             }
-            var name = rd.GetName(i);
-            w.BV(st.Names.TryGetValue(name, out var orig) ? orig : name == "?column?" ? "" : name);
+            w.BV(st.Names[rd.GetName(i)]);
         }
         foreach (var r in rows)
         {
@@ -291,9 +264,7 @@ static class Tds
                 switch (kind[i])
                 {
                     case 'i': w.Write((byte)(nul ? 0 : 4)); if (!nul) w.Write(Convert.ToInt32(v)); break;
-                    case 'l': w.Write((byte)(nul ? 0 : 8)); if (!nul) w.Write((long)v); break;
                     case 'b': w.Write((byte)(nul ? 0 : 1)); if (!nul) w.Write((bool)v); break;
-                    case 'f': w.Write((byte)(nul ? 0 : 8)); if (!nul) w.Write(Convert.ToDouble(v)); break;
                     case 'd':
                         w.Write((byte)(nul ? 0 : 17));
                         if (nul) break;
@@ -319,10 +290,8 @@ static class Tds
                         w.Write((ushort)((byte[])v).Length); w.Write((byte[])v);
                         break;
                     default:
-                        var sb = nul ? null : Encoding.Unicode.GetBytes(v is DateTime d2 ? d2.ToString("s") : v.ToString());
-                        if (kind[i] == 's') { w.Write((ushort)(nul ? 0xFFFF : sb.Length)); if (!nul) w.Write(sb); }
-                        else if (nul) w.Write(ulong.MaxValue);
-                        else { w.Write((ulong)sb.Length); w.Write(sb.Length); w.Write(sb); w.Write(0); }
+                        var sb = nul ? null : Encoding.Unicode.GetBytes(v.ToString());
+                        w.Write((ushort)(nul ? 0xFFFF : sb.Length)); if (!nul) w.Write(sb);
                         break;
                 }
             }
@@ -338,16 +307,12 @@ class Session(NpgsqlConnection pg)
         create or replace function tds_rv() returns trigger language plpgsql as $$begin NEW := jsonb_populate_record(NEW, jsonb_build_object(TG_ARGV[0], int8send(nextval('tds_rv')))); return NEW; end$$;
         create or replace function tds_bi(boolean, int) returns boolean language sql immutable as 'select $1 = ($2 <> 0)';
         create or replace function tds_ib(int, boolean) returns boolean language sql immutable as 'select ($1 <> 0) = $2';
-        create or replace function tds_nbi(boolean, int) returns boolean language sql immutable as 'select $1 <> ($2 <> 0)';
-        create or replace function tds_nib(int, boolean) returns boolean language sql immutable as 'select ($1 <> 0) <> $2';
-        create or replace function serverproperty(text) returns text language sql immutable as $$select case lower($1) when 'engineedition' then '3' when 'productversion' then '11.0.3000.0' end$$;
+        create or replace function serverproperty(text) returns text language sql immutable as $$select case lower($1) when 'engineedition' then '3' end$$;
         do $$begin
           if not exists (select 1 from pg_operator where oprname = '+' and oprleft = 'text'::regtype and oprright = 'text'::regtype) then
             create operator + (leftarg = text, rightarg = text, function = textcat);
             create operator = (leftarg = boolean, rightarg = int, function = tds_bi);
             create operator = (leftarg = int, rightarg = boolean, function = tds_ib);
-            create operator <> (leftarg = boolean, rightarg = int, function = tds_nbi);
-            create operator <> (leftarg = int, rightarg = boolean, function = tds_nib);
           end if;
         end$$;
         """;
@@ -383,10 +348,9 @@ class Session(NpgsqlConnection pg)
     public static void Error(BinaryWriter w, Exception e)
     {
         var msg = e is PostgresException pe ? pe.MessageText : e.Message;
-        int num = (e as PostgresException)?.SqlState switch { "23505" => 2627, "23503" => 547, "23502" => 515, "42P01" => 208, "42703" => 207, _ => 50000 };
         var body = new MemoryStream();
         var b = new BinaryWriter(body);
-        b.Write(num); b.Write((byte)1); b.Write((byte)16);
+        b.Write(50000); b.Write((byte)1); b.Write((byte)16);
         b.Write((ushort)msg.Length); b.Write(Encoding.Unicode.GetBytes(msg));
         b.BV("tortevan"); b.BV(""); b.Write(1);
         w.Write((byte)0xAA); w.Write((ushort)body.Length); w.Write(body.ToArray());
@@ -402,7 +366,6 @@ class Session(NpgsqlConnection pg)
             try
             {
                 st = Rewriter.Rewrite(toks, rowCount, identity);
-                if (st.Skip) continue;
                 var text = st.Sql;
                 var idc = st.InsertTable != null ? IdCol(st.InsertTable) : null;
                 if (idc != null) text += " returning \"" + idc + "\"";

@@ -13,7 +13,6 @@ class Stmt
     public string Sql, InsertTable, RvTable, RvCol;
     public List<string> Params = new();
     public Dictionary<string, string> Names = new();
-    public bool Skip;
     public byte Cmd;
 }
 
@@ -32,13 +31,11 @@ static class Rewriter
             int st = i;
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && i + 1 < n && s[i + 1] == '-') { while (i < n && s[i] != '\n') i++; continue; }
-            if (c == '/' && i + 1 < n && s[i + 1] == '*') { int e = s.IndexOf("*/", i + 2); i = e < 0 ? n : e + 2; continue; }
-            if (c is '[' or '"')
+            if (c == '[')
             {
-                char q = c == '[' ? ']' : '"';
                 var sb = new StringBuilder();
                 for (i++; i < n; sb.Append(s[i++]))
-                    if (s[i] == q) { if (i + 1 < n && s[i + 1] == q) i++; else { i++; break; } }
+                    if (s[i] == ']') { if (i + 1 < n && s[i + 1] == ']') i++; else { i++; break; } }
                 r.Add(new(K.Quoted, sb.ToString()));
             }
             else if (c == '\'' || (c is 'N' or 'n' && i + 1 < n && s[i + 1] == '\''))
@@ -67,7 +64,7 @@ static class Rewriter
         return r;
     }
 
-    // One batch may hold several statements without separators (EF: INSERT ... then SELECT ... @@ROWCOUNT).
+    // One batch may hold several statements without separators (EF: INSERT or UPDATE ... then SELECT ... @@ROWCOUNT).
     public static List<List<Tok>> Split(string sql)
     {
         var res = new List<List<Tok>>();
@@ -77,28 +74,11 @@ static class Rewriter
         {
             if (t.Is("(")) d++; else if (t.Is(")")) d--;
             if (d == 0 && t.Is(";")) { if (cur.Count > 0) res.Add(cur); cur = new(); continue; }
-            if (d == 0 && cur.Count > 0 && t.K == K.Word && StartsNew(cur, t)) { res.Add(cur); cur = new(); }
+            if (d == 0 && cur.Count > 0 && t.Is("SELECT")) { res.Add(cur); cur = new(); }
             cur.Add(t);
         }
         if (cur.Count > 0) res.Add(cur);
         return res;
-    }
-
-    static bool StartsNew(List<Tok> cur, Tok t)
-    {
-        Tok p = cur[^1], f = cur[0];
-        if (p.Is("ON")) return false;
-        switch (t.S.ToUpperInvariant())
-        {
-            case "SELECT":
-                return !(p.Is("UNION") || p.Is("ALL") || p.Is("EXCEPT") || p.Is("INTERSECT") || p.Is("AS") || f.Is("CREATE") || f.Is("WITH")
-                    || (f.Is("INSERT") && !cur.Exists(x => x.Is("VALUES"))));
-            case "INSERT": case "UPDATE": case "DELETE": case "DECLARE": case "CREATE": case "DROP": case "ALTER": case "IF": case "EXEC": case "PRINT":
-                return !f.Is("ALTER");
-            case "SET":
-                return !(f.Is("UPDATE") || f.Is("ALTER") || f.Is("CREATE"));
-        }
-        return false;
     }
 
     static int Close(List<Tok> t, int open)
@@ -122,15 +102,12 @@ static class Rewriter
         return r;
     }
 
-    static string Lit(long? v) => v?.ToString() ?? "NULL";
-
     public static Stmt Rewrite(List<Tok> src, long rowCount, long? identity)
     {
         var st = new Stmt();
         var t = new List<Tok>(src);
         for (int i = t.Count - 2; i >= 0; i--)
             if (t[i].K is K.Word or K.Quoted && t[i].S.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 1].Is(".")) t.RemoveRange(i, 2);
-        if (t.Count == 0 || t[0].Is("SET") || t[0].Is("USE") || t[0].Is("PRINT")) { st.Skip = true; return st; }
 
         // Functions, innermost first.
         for (int i = t.Count - 2; i >= 0; i--)
@@ -142,24 +119,18 @@ static class Rewriter
             switch (t[i].S.ToUpperInvariant())
             {
                 case "CONVERT" when a.Count >= 2: rep = [W("CAST"), O("("), .. a[1], W("AS"), .. a[0], O(")")]; break;
-                case "CHARINDEX" when a.Count >= 2: rep = [W("STRPOS"), O("("), .. a[1], O(","), .. a[0], O(")")]; break;
-                case "DATEPART" when a.Count == 2: rep = [W("CAST"), O("("), W("DATE_PART"), O("("), new(K.Str, "'" + a[0][0].S + "'"), O(","), .. a[1], O(")"), W("AS"), W("INT"), O(")")]; break;
-                case "GETDATE": case "SYSDATETIME": rep = [W("LOCALTIMESTAMP")]; break;
-                case "SCOPE_IDENTITY": rep = [new(K.Num, Lit(identity))]; break;
-                case "ISNULL": t[i] = W("COALESCE"); break;
-                case "LEN": t[i] = W("LENGTH"); break;
+                case "GETDATE": rep = [W("LOCALTIMESTAMP")]; break;
+                case "SCOPE_IDENTITY": rep = [new(K.Num, identity?.ToString() ?? "NULL")]; break;
             }
             if (rep != null) { t.RemoveRange(i, c - i + 1); t.InsertRange(i, rep); }
         }
 
-        // SELECT TOP (n) -> LIMIT n at the end of that SELECT.
+        // SELECT TOP (n) -> LIMIT (n) at the end of that SELECT.
         for (int i = t.Count - 2; i >= 0; i--)
         {
-            if (!t[i].Is("SELECT")) continue;
             int j = i + 1;
-            if (t[j].Is("DISTINCT")) j++;
-            if (j + 1 >= t.Count || !t[j].Is("TOP")) continue;
-            int e = t[j + 1].Is("(") ? Close(t, j + 1) : j + 1;
+            if (!t[i].Is("SELECT") || j + 1 >= t.Count || !t[j].Is("TOP")) continue;
+            int e = Close(t, j + 1);
             var n = t.GetRange(j + 1, e - j);
             t.RemoveRange(j, e - j + 1);
             int d = 0, k = j;
@@ -167,21 +138,6 @@ static class Rewriter
                 if (t[k].Is("(")) d++;
                 else if (t[k].Is(")") && d-- == 0) break;
             t.InsertRange(k, [W("LIMIT"), .. n]);
-        }
-
-        // OUTER/CROSS APPLY -> LATERAL joins.
-        for (int i = t.Count - 2; i >= 0; i--)
-        {
-            if (!t[i + 1].Is("APPLY") || !(t[i].Is("OUTER") || t[i].Is("CROSS"))) continue;
-            bool outer = t[i].Is("OUTER");
-            t.RemoveRange(i, 2);
-            t.InsertRange(i, [W(outer ? "LEFT" : "CROSS"), W("JOIN"), W("LATERAL")]);
-            if (outer && i + 3 < t.Count && t[i + 3].Is("("))
-            {
-                int a = Close(t, i + 3) + 1;
-                if (a < t.Count && t[a].Is("AS")) a++;
-                t.InsertRange(Math.Min(a + 1, t.Count), [W("ON"), W("TRUE")]);
-            }
         }
 
         bool create = t.Count > 2 && t[0].Is("CREATE") && t[1].Is("TABLE");
@@ -200,7 +156,7 @@ static class Rewriter
             if (x.K == K.Quoted)
             {
                 st.Names[x.S.ToLowerInvariant()] = x.S;
-                o = "\"" + x.S.ToLowerInvariant().Replace("\"", "\"\"") + "\"";
+                o = "\"" + x.S.ToLowerInvariant() + "\"";
             }
             else if (x.K == K.Param)
             {
@@ -208,7 +164,7 @@ static class Rewriter
                 o = "$" + p;
             }
             else if (x.K == K.Var)
-                o = x.S.ToUpperInvariant() switch { "@@ROWCOUNT" => rowCount.ToString(), "@@IDENTITY" => Lit(identity), _ => "NULL" };
+                o = rowCount.ToString();
             else if (x.K == K.Word)
             {
                 st.Names.TryAdd(x.S.ToLowerInvariant(), x.S);
@@ -216,23 +172,15 @@ static class Rewriter
                 switch (o)
                 {
                     case "insert": if (nx?.Is("INTO") != true) o += " into"; break;
-                    case "delete": if (i == 0 && nx?.Is("FROM") != true) o += " from"; break;
+                    case "delete": if (i == 0) o += " from"; break;
                     case "like": o = "ilike"; break;
-                    case "clustered": case "nonclustered": o = ""; break;
-                    case "identity": if (nx?.Is("(") == true) i = Close(t, i + 1); o = "generated by default as identity"; break;
-                    case "nvarchar": case "varchar": case "nchar":
-                        if (nx?.Is("(") == true && t[i + 2].Is("MAX")) { i += 3; o = "text"; } else if (o == "nvarchar") o = "varchar"; else if (o == "nchar") o = "char"; break;
-                    case "ntext": o = "text"; break;
-                    case "varbinary": case "binary": case "image": if (nx?.Is("(") == true) i = Close(t, i + 1); o = "bytea"; break;
+                    case "identity": i = Close(t, i + 1); o = "generated by default as identity"; break;
+                    case "nvarchar": if (t[i + 2].Is("MAX")) { i += 3; o = "text"; } else o = "varchar"; break;
                     case "rowversion": o = "bytea"; if (create) st.RvCol = t[i - 1].S.ToLowerInvariant(); break;
                     case "bit": o = "boolean"; break;
-                    case "datetime": case "datetime2": case "smalldatetime": if (nx?.Is("(") == true) i = Close(t, i + 1); o = "timestamp"; break;
-                    case "tinyint": o = "smallint"; break;
-                    case "uniqueidentifier": o = "uuid"; break;
-                    case "money": o = "numeric(19,4)"; break;
+                    case "datetime": o = "timestamp"; break;
                 }
             }
-            if (o.Length == 0) continue;
             if (sb.Length > 0 && o != "." && last != ".") sb.Append(' ');
             sb.Append(last = o);
         }
