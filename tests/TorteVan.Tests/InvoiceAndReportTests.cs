@@ -61,11 +61,40 @@ namespace TorteVan.Tests
         }
 
         [Fact]
+        public async Task EachClassInvoicesAndReportsOnlyItsOwnPayment()
+        {
+            // A student in two classes, with an unpaid payment for each.
+            const string Reg = "/Student/StudentReg/";
+            var app = new App();
+            var c = await StudentTests.Classes(app);
+            var sid = await StudentTests.Register(app, "R" + App.Unique(), c[0].Id, c[1].Id);
+            var regs = Regex.Matches(await app.Page(Reg + "Details/" + sid), "PaymentDetails/(\\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            var receipts = new List<string>();
+            foreach (var cr in regs)
+            {
+                await app.Page(Reg + "Payments/" + cr);
+                await StudentTests.AddFee(app, cr, "AdmissionFee", "", 500);
+                receipts.Add("SR" + App.Unique());
+                await app.Post(Reg + "Payments", ("StudentID", sid), ("ClassRegID", cr), ("StudPaymentID", 0), ("PaymentReceiptNo", receipts[^1]), ("TotalAmount", 500), ("Remark", "r"));
+            }
+
+            var second = await Pdf(await app.Get(Reg + "PrintInvoice/" + regs[1]));
+            Assert.Contains(receipts[1], second);
+            Assert.DoesNotContain(receipts[0], second);
+            Assert.Contains(receipts[0], await Pdf(await app.Get(Reg + "PrintInvoice/" + regs[0])));
+
+            var (now, _) = await Report(app, "StudentsPaymentReport");
+            foreach (var r in receipts) Assert.Single(Regex.Matches(now, r));
+        }
+
+        [Fact]
         public async Task LecturerInvoiceMarksThePaymentPaidMailsAndTheReportListsItInRange()
         {
             var app = new App();
             var (id, receipt) = await LecturerTests.CreatePayment(app);
             var mails = Mails();
+            // Mail goes out only with the invoice; sending it is no action of its own.
+            Assert.Equal(HttpStatusCode.NotFound, (await app.Get("/Lecturer/LecturePayment/SendEmail")).StatusCode);
 
             var invoice = await Pdf(await app.Get("/Lecturer/LecturePayment/PrintInvoice/" + id));
             Assert.Contains(receipt, invoice);

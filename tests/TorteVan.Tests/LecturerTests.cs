@@ -188,6 +188,21 @@ namespace TorteVan.Tests
         }
 
         [Fact]
+        public async Task CreateWhoseSessionObjectIsGoneStoresNothing()
+        {
+            // As after the session expired: the form's object is gone, the save fails, and nothing of it stays.
+            var app = new App();
+            var (lecturer, _) = await LecturerWithClasses(app);
+            await app.Page("/Student/StudentReg/Create");
+            var first = "K" + App.Unique();
+            await app.Post(Reg + "Create", Lecturer(first));
+            Assert.Empty(await Rows(app, "GetLecturer", ("filter", first.ToLower())));
+            var receipt = "LP" + App.Unique();
+            await app.Post(Pay + "Create", ("LecPaymentID", 0), ("PaymentReceiptNo", receipt), ("LecturerID", lecturer), ("TotalAmount", 100));
+            Assert.DoesNotContain(receipt, await app.Page(Pay + "?pageSize=1000"));
+        }
+
+        [Fact]
         public async Task StaleRowVersionOnEditGivesTheConcurrencyMessage()
         {
             const string message = "modified by another user";

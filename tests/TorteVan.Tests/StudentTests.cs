@@ -22,7 +22,7 @@ namespace TorteVan.Tests
 
         static int Id(string html, string pattern) => int.Parse(Regex.Match(html, pattern, RegexOptions.Singleline).Groups[1].Value);
 
-        static async Task<(int Id, string Code)[]> Classes(App app)
+        internal static async Task<(int Id, string Code)[]> Classes(App app)
         {
             var rows = JsonDocument.Parse(await app.PostText("/Base/Data/GetClass", ("pageSize", 100))).RootElement.GetProperty("rows");
             return rows.EnumerateArray().Select(r => (r.GetProperty("ClassID").GetInt32(), r.GetProperty("ClassCode").GetString())).ToArray();
@@ -127,6 +127,17 @@ namespace TorteVan.Tests
             await app.Page(Reg + "Create");
             Assert.Contains("RFID No already Exist", await app.PostText(Reg + "Create", Student(rfid)));
             Assert.Contains("The RFID No field is required.", await app.PostText(Reg + "Create", Student("")));
+        }
+
+        [Fact]
+        public async Task CreateWhoseSessionObjectIsGoneStoresNothing()
+        {
+            // As after the session expired: the form's object is gone, the save fails, and no student stays.
+            var app = new App();
+            await app.Page("/Lecturer/LecturerReg/Create");
+            var rfid = "R" + App.Unique();
+            await app.Post(Reg + "Create", Student(rfid));
+            Assert.DoesNotContain(rfid, await app.Page(Reg + "?sortBy=StudentID&inReverse=true&pageSize=100"));
         }
 
         [Fact]

@@ -231,7 +231,7 @@ namespace TorteVan.Areas.Base.Controllers
                 {
                     labels = xmonth,
                     datasets = new object[]{
-                        new{data=y,label="Active",backgroundColor=classlist.Select(x => x.ClassID==1 ? Theory : Revision).ToList()}
+                        new{data=y,label="Active",backgroundColor=lecturers.Select(x => x.LecturerID==1 ? Theory : Revision).ToList()}
                     }
                 },
                 options = new

@@ -67,6 +67,8 @@ namespace TorteVan.Areas.Lecturer.Controllers
                     lecPayVM.CreatedBy = GetCurrUser();
                     lecPayVM.CreatedDate = DateTime.Now;
 
+                    // The header and its lines are stored together or not at all.
+                    using var transaction = db.Database.BeginTransaction();
                     var entLecturePayment = db.LecturerPayments.Add(lecPayVM.GetEntity<LecturerPayment, LecturePaymentVM>());
 
                     db.SaveChanges();
@@ -78,7 +80,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                         item.CreatedDate = DateTime.Now;
 
                         var curClass = db.Classes.Find(item.ClassID);
-                        var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID).FirstOrDefault();
+                        var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID && x.LecturerID == curClass.LecturerID).FirstOrDefault();
                         item.LecturerRateID = lecRate.LecturerRateID;
 
                         db.LecturerPaymentDetails.Add(item.GetEntity<LecturerPaymentDetail, LecturePaymentDetailsVM>());
@@ -87,6 +89,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                     }
 
                     db.SaveChanges();
+                    transaction.Commit();
                     AddAlert(AlertStyles.success, "Payment created successfully.");
                     return RedirectToAction("Index");
                 }
@@ -240,7 +243,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
             {
                 Class curClass = includeCxt.Classes.Find(classID);
 
-                LecturerRate lecRate = curClass == null ? null : includeCxt.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID).FirstOrDefault();
+                LecturerRate lecRate = curClass == null ? null : includeCxt.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID && x.LecturerID == curClass.LecturerID).FirstOrDefault();
 
                 if (curClass != null && lecRate != null)
                 {
@@ -312,7 +315,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
                     AddAlert(AlertStyles.success, "Payment modified successfully.");
 
-                    string url = Url.Action("ChildIndex", new { ID = lecPayDetVM.LecPayDetailsID, isToEdit = true });
+                    string url = Url.Action("ChildIndex", new { ID = lecPayDetVM.LecPaymentID, isToEdit = true });
 
                     return Json(new { result = true, urlToGo = url });
                 }
@@ -337,7 +340,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
 
-            LecturePaymentVM lecPay = new LecturePaymentVM(db.LecturerPayments.Find(id));
+            LecturePaymentVM lecPay = db.LecturerPayments.Find(id) is LecturerPayment entLecPay ? new LecturePaymentVM(entLecPay) : null;
 
             if (lecPay == null)
             {
@@ -434,12 +437,12 @@ namespace TorteVan.Areas.Lecturer.Controllers
                         if (det == null)
                         {
 
-                            item.LecPayDetailsID = entLecPayment.LecPaymentID;
+                            item.LecPaymentID = entLecPayment.LecPaymentID;
                             item.CreatedBy = GetCurrUser();
                             item.CreatedDate = DateTime.Now;
 
                             Class curClass = db.Classes.Find(item.ClassID);
-                            var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID).FirstOrDefault();
+                            var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID && x.LecturerID == curClass.LecturerID).FirstOrDefault();
                             item.LecturerRateID = lecRate.LecturerRateID;
 
                             db.LecturerPaymentDetails.Add(item.GetEntity<LecturerPaymentDetail, LecturePaymentDetailsVM>());
@@ -451,7 +454,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                             det.ModifiedDate = DateTime.Now;
 
                             Class curClass = db.Classes.Find(item.ClassID);
-                            var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID).FirstOrDefault();
+                            var lecRate = db.LecturerRates.Where(x => x.SubjectID == curClass.SubjectID && x.LecturerID == curClass.LecturerID).FirstOrDefault();
                             item.LecturerRateID = lecRate.LecturerRateID;
 
                             item.GetEntity<LecturerPaymentDetail, LecturePaymentDetailsVM>().CopyContent<LecturerPaymentDetail>(det, "ClassID,Amount,LecturerRateID,PaidStudentCount,MonthForPay,LectureRate");
@@ -654,7 +657,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
             return new FileStreamResult(new System.IO.MemoryStream(renderByte), "application/pdf");
 
         }
-        public void SendEmail(string receiver, string subject, string message)
+        private void SendEmail(string receiver, string subject, string message)
      {
             try
             {
@@ -664,7 +667,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                     var receiverEmail = new MailAddress(receiver, "Receiver");
                     var password = "<smtp-password>";
                     var body = message;
-                    var smtp = new SmtpClient
+                    using var smtp = new SmtpClient
                     {
                         Host = System.Configuration.ConfigurationManager.AppSettings["SmtpHost"],
                         Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]),

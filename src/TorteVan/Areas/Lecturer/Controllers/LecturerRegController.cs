@@ -51,6 +51,8 @@ namespace TorteVan.Areas.Lecturer.Controllers
                     lecturerVM.CreatedBy = GetCurrUser();
                     lecturerVM.CreatedDate = DateTime.Now;
 
+                    // The lecturer and its rates are stored together or not at all.
+                    using var transaction = db.Database.BeginTransaction();
                     var lecturerEF = db.Lecturers.Add(lecturerVM.GetEntity<Common.DB.Lecturer, LecturerVM>());
                     // The lecturer is saved first so that its generated LecturerID exists before
                     // the session rates are linked to it.
@@ -70,6 +72,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                     }
 
                     db.SaveChanges();
+                    transaction.Commit();
 
                     AddAlert(AlertStyles.success, "Lecturer created successfully.");
 
@@ -477,7 +480,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
                     AddAlert(AlertStyles.success, "Lecturer Rate modified successfully.");
 
-                    var url = Url.Action("ChildIndex", new { id = lecturerRateVM.LecturerRateID, isToEdit = true });
+                    var url = Url.Action("ChildIndex", new { id = lecturerRateVM.LecturerID, isToEdit = true });
 
                     // For remote calls and response should be Json type to identify the request is over or not.
                     return Json(new { Success = true, Url = url });

@@ -31,9 +31,9 @@ namespace TorteVan.Areas.Report.Controllers
         {
             SqlConnection sqlConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["DefaultConnection"].ConnectionString);
             // BETWEEN is inclusive at both ends, so @ToDate is the To Date's last datetime value,
-            // 23:59:59.997. A student with several class registrations repeats every payment once
-            // per class, so row totals can count one payment more than once.
-            string sql = @"SELECT Classes.ClassCode, Students.RFID, (Students.FirstName+' '+Students.LastName) as StudentName , StudentPayments.PaymentReceiptNo, Convert(decimal(18,2),StudentPayments.TotalAmount) as TotalAmount, StudentPayments.PaidDate FROM Classes INNER JOIN ClassRegistrations ON Classes.ClassID = ClassRegistrations.ClassID INNER JOIN Students ON ClassRegistrations.StudentID = Students.StudentID INNER JOIN StudentPayments ON Students.StudentID = StudentPayments.StudentID WHERE StudentPayments.PaidDate BETWEEN @FromDate AND @ToDate";
+            // 23:59:59.997. Each payment is joined to the class registration its details belong
+            // to, so it is listed once, under its own class.
+            string sql = @"SELECT Classes.ClassCode, Students.RFID, (Students.FirstName+' '+Students.LastName) as StudentName , StudentPayments.PaymentReceiptNo, Convert(decimal(18,2),StudentPayments.TotalAmount) as TotalAmount, StudentPayments.PaidDate FROM Classes INNER JOIN ClassRegistrations ON Classes.ClassID = ClassRegistrations.ClassID INNER JOIN Students ON ClassRegistrations.StudentID = Students.StudentID INNER JOIN StudentPayments ON Students.StudentID = StudentPayments.StudentID AND EXISTS (SELECT 1 FROM StudentPaymentDetails WHERE StudentPaymentDetails.StudPaymentID = StudentPayments.StudPaymentID AND StudentPaymentDetails.ClassRegID = ClassRegistrations.ClassRegID) WHERE StudentPayments.PaidDate BETWEEN @FromDate AND @ToDate";
 
 
             DataTable dataTable = new DataTable();

@@ -56,6 +56,8 @@ namespace TorteVan.Areas.Student.Controllers
                 {
                     studentVM.CreatedBy = GetCurrUser();
                     studentVM.CreatedDate = DateTime.Now;
+                    // The student and its class registrations are stored together or not at all.
+                    using var transaction = db.Database.BeginTransaction();
                     var student = db.Students.Add(studentVM.GetEntity<Common.DB.Student>());
 
                     db.SaveChanges();
@@ -67,6 +69,7 @@ namespace TorteVan.Areas.Student.Controllers
                         db.ClassRegistrations.Add(classReg.GetEntity<ClassRegistration>());
                     }
                     db.SaveChanges();
+                    transaction.Commit();
 
                     this.AddAlert(AlertStyles.success, "Student created successfully.", dismissable: true, animateIcon: true);
                     return RedirectToAction("Index");
@@ -166,6 +169,10 @@ namespace TorteVan.Areas.Student.Controllers
 
 
             var prevHdr = db.StudentPayments.Where(x => x.StudentID == classRegVM.StudentID && x.PaidDate == null && x.StudentPaymentDetails.Select(y => y.ClassRegID).ToList().Contains(classRegVM.ClassRegID)).FirstOrDefault();
+            if (prevHdr == null)
+            {
+                return HttpNotFound();
+            }
             classRegVM.StudPaymentID = prevHdr.StudPaymentID;
             classRegVM.PaymentReceiptNo = prevHdr.PaymentReceiptNo;
             classRegVM.TotalAmount = Math.Round(prevHdr.TotalAmount, 2);
@@ -668,7 +675,7 @@ namespace TorteVan.Areas.Student.Controllers
 
                     this.AddAlert(AlertStyles.success, "Class Registration modified successfully.", dismissable: true, animateIcon: true);
 
-                    var url = Url.Action("ChildIndex", new { id = classReg.ClassRegID, isToEdit = true });
+                    var url = Url.Action("ChildIndex", new { id = classReg.StudentID, isToEdit = true });
 
                     return Json(new
                     {
@@ -709,7 +716,7 @@ namespace TorteVan.Areas.Student.Controllers
             StudentPaymentDetailVM studentPaymentDetailVM = new StudentPaymentDetailVM
             {
                 ClassRegID = ClassRegID.Value,
-                Amount = classReg.Class.AdmissionFee
+                Amount = classReg?.Class.AdmissionFee ?? 0
             };
             return PartialView("_ChildPaymentCreate", studentPaymentDetailVM);
         }
@@ -816,7 +823,7 @@ namespace TorteVan.Areas.Student.Controllers
 
                     this.AddAlert(AlertStyles.success, "Payment modified successfully.", dismissable: true, animateIcon: true);
 
-                    var url = Url.Action("ChildPaymentIndex", new { id = studDetVM.StudPayDetailsID, isToEdit = true });
+                    var url = Url.Action("ChildPaymentIndex", new { id = studDetVM.ClassRegID, isToEdit = true });
 
                     return Json(new
                     {
@@ -880,7 +887,7 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 return HttpNotFound();
             }
-            var lstHdr = db.StudentPayments.Where(x => x.StudentID == ClsReg.StudentID && x.PaidDate == null).ToList()
+            var lstHdr = db.StudentPayments.Where(x => x.StudentID == ClsReg.StudentID && x.PaidDate == null && x.StudentPaymentDetails.Select(y => y.ClassRegID).ToList().Contains(ClsReg.ClassRegID)).ToList()
                     .Select(x => new
                     {
                         StudPaymentID = x.StudPaymentID,
@@ -896,7 +903,7 @@ namespace TorteVan.Areas.Student.Controllers
                         ClassDescription = ClsReg.Class.Description,
                         PaidDateTime = x.CreatedDate.ToString("yyyy-MM-dd"),
                     }).ToList();
-            var lstDet = ClsReg.StudentPaymentDetails.Where(y => !y.Paid && y.StudPaymentID == lstHdr.First().StudPaymentID).ToList().Select(x => new
+            var lstDet = ClsReg.StudentPaymentDetails.Where(y => !y.Paid && y.StudPaymentID == lstHdr.FirstOrDefault()?.StudPaymentID).ToList().Select(x => new
             {
                 FeeType = x.Type.ToEnumChar(),
                 PaidMonth = x.PaidMonth.ToEnumChar(),
@@ -906,7 +913,7 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 return HttpNotFound();
             }
-            var studnetPay = db.StudentPayments.Where(y => y.StudentID == ClsReg.StudentID && y.PaidDate == null).FirstOrDefault();
+            var studnetPay = db.StudentPayments.Where(y => y.StudentID == ClsReg.StudentID && y.PaidDate == null && y.StudentPaymentDetails.Select(z => z.ClassRegID).ToList().Contains(ClsReg.ClassRegID)).FirstOrDefault();
             studnetPay.PaidDate = DateTime.Now;
             foreach (var item in studnetPay.StudentPaymentDetails)
             {
