@@ -52,11 +52,7 @@ namespace TorteVan.Areas.Base.Controllers
 
         public ChartConfig GetStudentCount()
         {
-            var PeriodStartDate = new DateTime(DateTime.Now.Year, 1, 1);
-            var PeriodEndDate = new DateTime(DateTime.Now.Year, 12, 30);
-            var classlist = db.Classes.ToList();
-
-            var xmonth = new List<string>() { "Theory", "Revision", "Paper" };
+            var labels = new List<string>() { "Theory", "Revision", "Paper" };
 
             var y = new List<int>();
 
@@ -74,9 +70,9 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "bar",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
-                        new{data=y,label="Active",backgroundColor=xmonth.Select(x => x =="Theory" ? Theory : x == "Revision" ? Revision: Paper).ToList()}
+                        new{data=y,label="Active",backgroundColor=labels.Select(x => x =="Theory" ? Theory : x == "Revision" ? Revision: Paper).ToList()}
                     }
                 },
                 options = new
@@ -94,7 +90,7 @@ namespace TorteVan.Areas.Base.Controllers
 
         public ChartConfig GetTotalIncomeClassTypeWise()
         {
-            var xmonth = new List<string>() { "Theory", "Revision", "Paper" };
+            var labels = new List<string>() { "Theory", "Revision", "Paper" };
 
             var y = new List<decimal>();
 
@@ -118,12 +114,12 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "doughnut",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
                         new
                         {
                             data = y,
-                            backgroundColor = xmonth.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
+                            backgroundColor = labels.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
                         }
                     }
                 },
@@ -155,13 +151,11 @@ namespace TorteVan.Areas.Base.Controllers
 
         public ChartConfig GetClassCountByClassType()
         {
-            var PeriodStartDate = new DateTime(DateTime.Now.Year, 1, 1);
-            var PeriodEndDate = new DateTime(DateTime.Now.Year, 12, 30);
             // All classes are loaded once and counted in memory by type. This avoids three
             // separate count queries.
             var classlist = db.Classes.ToList();
 
-            var xmonth = new List<string>() { "Theory", "Revision", "Paper" };
+            var labels = new List<string>() { "Theory", "Revision", "Paper" };
 
             var theory = classlist.Where(x => x.Type == ClassType.Theory).Count();
             var revision = classlist.Where(x => x.Type == ClassType.Revision).Count();
@@ -180,12 +174,12 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "pie",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
                         new
                         {
                             data = y,
-                            backgroundColor = xmonth.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
+                            backgroundColor = labels.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
                         }
                     }
                 },
@@ -204,14 +198,10 @@ namespace TorteVan.Areas.Base.Controllers
 
         public ChartConfig GetStudentCountLecturerWise()
         {
-            var PeriodStartDate = new DateTime(DateTime.Now.Year, 1, 1);
-            var PeriodEndDate = new DateTime(DateTime.Now.Year, 12, 30);
-            var classlist = db.Classes.ToList();
-
             // Labels are lecturer first names in the order the database returns them. The counts
             // below are added in the same order, one per lecturer.
             var lecturers = db.Lecturers.Select(x => new { x.LecturerID, x.FirstName }).ToList();
-            var xmonth = lecturers.Select(x => x.FirstName).ToList();
+            var labels = lecturers.Select(x => x.FirstName).ToList();
 
             var y = new List<int>();
             foreach (var item in lecturers)
@@ -229,7 +219,7 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "bar",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
                         new{data=y,label="Active",backgroundColor=lecturers.Select(x => x.LecturerID==1 ? Theory : Revision).ToList()}
                     }
@@ -255,7 +245,7 @@ namespace TorteVan.Areas.Base.Controllers
             // below rely on.
             var PeriodEndDate = PeriodStartDate.AddMonths(1).AddTicks(-1);
 
-            var xmonth = new List<string>() { "Theory", "Revision", "Paper" };
+            var labels = new List<string>() { "Theory", "Revision", "Paper" };
 
             var y = new List<int>();
 
@@ -272,9 +262,9 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "bar",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
-                        new{data=y,label="Active",backgroundColor=xmonth.Select(x => x=="Theory" ? Theory : x == "Revision" ?  Revision : Paper).ToList()}
+                        new{data=y,label="Active",backgroundColor=labels.Select(x => x=="Theory" ? Theory : x == "Revision" ?  Revision : Paper).ToList()}
                     }
                 },
                 options = new
@@ -297,7 +287,7 @@ namespace TorteVan.Areas.Base.Controllers
             // month, so PaidDate values on the final day still fall inside it.
             var PeriodEndDate = PeriodStartDate.AddMonths(1).AddTicks(-1);
 
-            var xmonth = new List<string>() { "Theory", "Revision", "Paper" };
+            var labels = new List<string>() { "Theory", "Revision", "Paper" };
 
             var y = new List<decimal>();
 
@@ -323,12 +313,12 @@ namespace TorteVan.Areas.Base.Controllers
                 type = "doughnut",
                 data = new
                 {
-                    labels = xmonth,
+                    labels = labels,
                     datasets = new object[]{
                         new
                         {
                             data = y,
-                            backgroundColor = xmonth.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
+                            backgroundColor = labels.Select(x => x == "Theory" ? Theory : x == "Revision" ? Revision : Paper).ToList()
                         }
                     }
                 },

@@ -74,12 +74,12 @@ namespace TorteVan.Areas.Base.Controllers
             // The page is fetched here. selFunc is a plain delegate, so the projection runs in
             // memory over at most pageSize entities and may call methods the database provider
             // cannot translate.
-            var lstViewModelTypes = qry.ToList();
+            var lstEntities = qry.ToList();
 
 
             // This runs inside the caller's using block, so any navigation properties the selector
             // reads are read before the context is disposed.
-            var rList = lstViewModelTypes
+            var rList = lstEntities
                 .Select(selFunc ?? (x => (object)x))
                 .ToList();
            
