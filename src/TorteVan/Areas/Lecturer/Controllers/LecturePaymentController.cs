@@ -53,7 +53,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 {
                     ModelState.AddModelError("PaymentReceiptNo", "PaymentReceiptNo already Exist");
                 }
-                if (lecPayVM.TotalAmount == 00)
+                if (lecPayVM.TotalAmount == 0)
                 {
                     ModelState.AddModelError("TotalAmount", "TotalAmount Cannot be Zero.");
                 }
@@ -161,8 +161,6 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 }
             }
 
-            LecturePaymentVM lecPayVM = (LecturePaymentVM)Session[sskCrtdObj];
-
             ViewBag.lecturerId = lecturerId;
 
             LecturePaymentDetailsVM vm = new LecturePaymentDetailsVM()
@@ -191,7 +189,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 {
                     ModelState.AddModelError("MonthForPay", "Month should be selected.");
                 }
-                if (lecPayDetVM.Amount == 00)
+                if (lecPayDetVM.Amount == 0)
                 {
                     ModelState.AddModelError("Amount", "Amount cannot be zero.");
                 }
@@ -275,8 +273,6 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 return HttpNotFound();
             }
 
-            LecturePaymentVM objSession = (LecturePaymentVM)Session[sskCrtdObj];
-
             return PartialView("_ChildEdit", vm);
 
         }
@@ -293,7 +289,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 {
                     ModelState.AddModelError("MonthForPay", "Month should be selected.");
                 }
-                if (lecPayDetVM.Amount == 00)
+                if (lecPayDetVM.Amount == 0)
                 {
                     ModelState.AddModelError("Amount", "Amount cannot be zero.");
                 }
@@ -400,7 +396,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 {
                     ModelState.AddModelError("PaymentReceiptNo", "PaymentReceiptNo already Exist");
                 }
-                if (lecPayVM.TotalAmount == 00)
+                if (lecPayVM.TotalAmount == 0)
                 {
                     ModelState.AddModelError("TotalAmount", "TotalAmount Cannot be Zero.");
                 }
@@ -544,8 +540,6 @@ namespace TorteVan.Areas.Lecturer.Controllers
             string urlToGo;
             try
             {
-                var objSess = (LecturePaymentVM)Session[sskCrtdObj];
-
                 var lecPaymentVM = (LecturePaymentVM)Session[sskCrtdObj];
 
                 var lstChldLecDet = lecPaymentVM.LecturerPaymentDetails;
@@ -577,9 +571,9 @@ namespace TorteVan.Areas.Lecturer.Controllers
         public ActionResult PrintInvoice(int id)
         {
 
-            LecturerPayment LecPay = db.LecturerPayments.Find(id);
+            LecturerPayment lecPay = db.LecturerPayments.Find(id);
 
-            if (LecPay == null)
+            if (lecPay == null)
             {
                 return HttpNotFound();
             }
@@ -596,7 +590,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                    CreatedDate = x.CreatedDate.ToString("yyyy-MM-dd")
                }).ToList();
 
-            var detailTuple = db.LecturerPaymentDetails.Where(y => y.LecPaymentID == LecPay.LecPaymentID).ToList().Select(
+            var detailTuple = db.LecturerPaymentDetails.Where(y => y.LecPaymentID == lecPay.LecPaymentID).ToList().Select(
                x => new
                {
                    x.Class.ClassCode,
@@ -612,7 +606,6 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 return HttpNotFound();
             }
 
-            LecturerPayment lecPay = db.LecturerPayments.Find(LecPay.LecPaymentID);
             lecPay.PaidDate = DateTime.Now;
             lecPay.ModifiedBy = GetCurrUser();
             lecPay.ModifiedDate = DateTime.Now;
@@ -630,9 +623,9 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
             string receiver = lecPay.Lecturer.Email;
 
-            string subject = $"Regarding your monthly payment";
+            string subject = "Regarding your monthly payment";
 
-            string message = $"Your payment reciept was generated.. Please collect your payment receipt";
+            string message = "Your payment reciept was generated.. Please collect your payment receipt";
 
             SendEmail(receiver, subject, message);
 
@@ -649,9 +642,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
             reportDataSource.Value = detailTuple;
             localReport.DataSources.Add(reportDataSource);
 
-            byte[] renderByte;
-
-            renderByte = localReport.Render("PDF");
+            byte[] renderByte = localReport.Render("PDF");
 
             Response.AppendHeader("content-disposition", "inline; filename=file.pdf");
             return new FileStreamResult(new System.IO.MemoryStream(renderByte), "application/pdf");

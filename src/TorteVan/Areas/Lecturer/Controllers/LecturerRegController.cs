@@ -177,8 +177,8 @@ namespace TorteVan.Areas.Lecturer.Controllers
                         // Temporary negative IDs from ChildCreate find no row, so they fall into
                         // the new-record branch. A positive ID whose row has since been deleted
                         // elsewhere is also inserted again as new.
-                        LecturerRate LecturerRateEF = db.LecturerRates.Find(child.LecturerRateID);
-                        if (LecturerRateEF == null)
+                        LecturerRate lecturerRateEF = db.LecturerRates.Find(child.LecturerRateID);
+                        if (lecturerRateEF == null)
                         {
                             //This is a new record
                             child.LecturerID = entity.LecturerID;
@@ -191,12 +191,12 @@ namespace TorteVan.Areas.Lecturer.Controllers
                         else
                         {
                             //This is a existing record
-                            LecturerRateEF.ModifiedBy = GetCurrUser();
-                            LecturerRateEF.ModifiedDate = DateTime.Now;
+                            lecturerRateEF.ModifiedBy = GetCurrUser();
+                            lecturerRateEF.ModifiedDate = DateTime.Now;
 
                             // LecturerID is copied too, so a rate always stays tied to the
                             // lecturer whose session it came from.
-                            child.GetEntity<LecturerRate, LecturerRateVM>().CopyContent(LecturerRateEF,
+                            child.GetEntity<LecturerRate, LecturerRateVM>().CopyContent(lecturerRateEF,
                                 "LecturerID,SubjectID,PaymentRate,Remark");
                             //Not required to call entry method for Modified State for LecturerRate.
                             //Change tracker automatically detects modified rows in a collection.
@@ -290,9 +290,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
             try
             {
-                LecturerVM objSession = (LecturerVM)Session[sskCrtdObj];
-
-                var collection = ((LecturerVM)(Session[sskCrtdObj])).LecturerRates;
+                var collection = ((LecturerVM)Session[sskCrtdObj]).LecturerRates;
 
                 var itemToRemove = collection.FirstOrDefault(x => x.LecturerRateID == id);
 
@@ -330,7 +328,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
             // pending edits.
             if (isToEdit && Session[sskCrtdObj] is LecturerVM)
             {
-                lecturerVM = ((LecturerVM)Session[sskCrtdObj]);
+                lecturerVM = (LecturerVM)Session[sskCrtdObj];
             }
             else
             {
@@ -376,7 +374,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 }
             }
 
-            var objSession = (LecturerVM)(Session[sskCrtdObj]);
+            var objSession = (LecturerVM)Session[sskCrtdObj];
 
             // These are the subjects already used, passed to the view. Each subject is expected to
             // appear only once per lecturer.
@@ -445,14 +443,14 @@ namespace TorteVan.Areas.Lecturer.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
 
-            var lecturerRateVM = ((LecturerVM)(Session[sskCrtdObj])).LecturerRates.FirstOrDefault(x => x.LecturerRateID == id);
+            var lecturerRateVM = ((LecturerVM)Session[sskCrtdObj]).LecturerRates.FirstOrDefault(x => x.LecturerRateID == id);
 
             if (lecturerRateVM == null)
             {
                 return HttpNotFound();
             }
 
-            var objSession = (LecturerVM)(Session[sskCrtdObj]);
+            var objSession = (LecturerVM)Session[sskCrtdObj];
 
             ViewBag.LecturerRates = objSession.LecturerRates.Select(x => x.SubjectID).ToList();
 
@@ -472,7 +470,7 @@ namespace TorteVan.Areas.Lecturer.Controllers
 
                 if (ModelState.IsValid)
                 {
-                    var entity = ((LecturerVM)(Session[sskCrtdObj])).LecturerRates.FirstOrDefault(x => x.LecturerRateID == lecturerRateVM.LecturerRateID);
+                    var entity = ((LecturerVM)Session[sskCrtdObj]).LecturerRates.FirstOrDefault(x => x.LecturerRateID == lecturerRateVM.LecturerRateID);
 
                     // Only these fields change on the session copy. IDs and audit fields stay as
                     // they were until the parent Edit saves.
