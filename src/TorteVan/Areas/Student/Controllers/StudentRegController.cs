@@ -188,18 +188,18 @@ namespace TorteVan.Areas.Student.Controllers
         // more details see https://go.microsoft.com/fwlink/?LinkId=317598.
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public ActionResult Payments([Bind(Include = "StudentID,ClassRegID,PaymentReceiptNo,TotalAmount,Remark,StudPaymentID,StudentName,ClassCode,SubjectName,Description,LecturerName,Category,Type,DateOfConduct,RowVersion")] ClassRegVM ClassRegVM)
+        public ActionResult Payments([Bind(Include = "StudentID,ClassRegID,PaymentReceiptNo,TotalAmount,Remark,StudPaymentID,StudentName,ClassCode,SubjectName,Description,LecturerName,Category,Type,DateOfConduct,RowVersion")] ClassRegVM classRegVM)
         {
             byte[] rowVersion = null;
             try
             {
                 var objSession = (ClassRegVM)Session[sskCrtdObj];
-                var oldClassReg = db.ClassRegistrations.Find(ClassRegVM.ClassRegID);
-                if (ClassRegVM.PaymentReceiptNo == null)
+                var oldClassReg = db.ClassRegistrations.Find(classRegVM.ClassRegID);
+                if (classRegVM.PaymentReceiptNo == null)
                 {
                     ModelState.AddModelError("PaymentReceiptNo", "Payment Receipt No Cannot be Empty.");
                 }
-                if (ClassRegVM.TotalAmount <= 0)
+                if (classRegVM.TotalAmount <= 0)
                 {
                     ModelState.AddModelError("TotalAmount", "Total Amount Cannot be zero or minus.");
                 }
@@ -225,20 +225,20 @@ namespace TorteVan.Areas.Student.Controllers
 
                     Common.DB.StudentPayment paymentHeader = new Common.DB.StudentPayment();
 
-                    var oldHeader = db.StudentPayments.Find(ClassRegVM.StudPaymentID);
+                    var oldHeader = db.StudentPayments.Find(classRegVM.StudPaymentID);
                     if (oldHeader != null)
                     {
                         rowVersion = oldHeader.RowVersion;
                         var studentPaymentHeaderVM = new StudentPaymentVM()
                         {
-                            PaymentReceiptNo = ClassRegVM.PaymentReceiptNo,
-                            TotalAmount = ClassRegVM.TotalAmount,
-                            Remark = ClassRegVM.Remark,
+                            PaymentReceiptNo = classRegVM.PaymentReceiptNo,
+                            TotalAmount = classRegVM.TotalAmount,
+                            Remark = classRegVM.Remark,
                         };
                         studentPaymentHeaderVM.GetEntity<StudentPayment>().CopyContent(oldHeader, "PaymentReceiptNo,TotalAmount,Remark");
                         oldHeader.ModifiedBy = GetCurrUser();
                         oldHeader.ModifiedDate = DateTime.Now;
-                        db.Entry(oldHeader).OriginalValues["RowVersion"] = ClassRegVM.RowVersion;
+                        db.Entry(oldHeader).OriginalValues["RowVersion"] = classRegVM.RowVersion;
 
                         db.StudentPaymentDetails.RemoveRange(oldHeader.StudentPaymentDetails.Where(x => !objSession.StudentPaymentDetails.Select(y => y.StudPayDetailsID).ToList().Contains(x.StudPayDetailsID)));
 
@@ -248,7 +248,7 @@ namespace TorteVan.Areas.Student.Controllers
                             if (oldDet == null)
                             {
                                 studDet.StudPaymentID = oldHeader.StudPaymentID;
-                                studDet.ClassRegID = ClassRegVM.ClassRegID;
+                                studDet.ClassRegID = classRegVM.ClassRegID;
                                 studDet.CreatedBy = GetCurrUser();
                                 studDet.CreatedDate = DateTime.Now;
                                 db.StudentPaymentDetails.Add(studDet.GetEntity<Common.DB.StudentPaymentDetail>());
@@ -268,10 +268,10 @@ namespace TorteVan.Areas.Student.Controllers
                         {
                             CreatedBy = GetCurrUser(),
                             CreatedDate = DateTime.Now,
-                            PaymentReceiptNo = ClassRegVM.PaymentReceiptNo,
-                            TotalAmount = ClassRegVM.TotalAmount,
-                            StudentID = ClassRegVM.StudentID,
-                            Remark = ClassRegVM.Remark,
+                            PaymentReceiptNo = classRegVM.PaymentReceiptNo,
+                            TotalAmount = classRegVM.TotalAmount,
+                            StudentID = classRegVM.StudentID,
+                            Remark = classRegVM.Remark,
                         };
                         paymentHeader = db.StudentPayments.Add(studentPaymentHeaderVM.GetEntity<Common.DB.StudentPayment>());
                         db.SaveChanges();
@@ -282,7 +282,7 @@ namespace TorteVan.Areas.Student.Controllers
                             if (oldDet == null)
                             {
                                 studDet.StudPaymentID = paymentHeader.StudPaymentID;
-                                studDet.ClassRegID = ClassRegVM.ClassRegID;
+                                studDet.ClassRegID = classRegVM.ClassRegID;
                                 studDet.CreatedBy = GetCurrUser();
                                 studDet.CreatedDate = DateTime.Now;
                                 db.StudentPaymentDetails.Add(studDet.GetEntity<Common.DB.StudentPaymentDetail>());
@@ -301,13 +301,13 @@ namespace TorteVan.Areas.Student.Controllers
                     db.SaveChanges();
 
                     this.AddAlert(AlertStyles.success, "Payment created successfully.", dismissable: true, animateIcon: true);
-                    return RedirectToAction("PaymentEdit", new { id = ClassRegVM.ClassRegID });
+                    return RedirectToAction("PaymentEdit", new { id = classRegVM.ClassRegID });
                 }
             }
             catch (DbUpdateConcurrencyException ex)
             {
                 this.ShowConcurrencyErrors(ex, rowVersionEditWillClose: false);
-                ClassRegVM.RowVersion = rowVersion;
+                classRegVM.RowVersion = rowVersion;
             }
             catch (System.Data.Entity.Validation.DbEntityValidationException ex)
             {
@@ -318,7 +318,7 @@ namespace TorteVan.Areas.Student.Controllers
                 this.AddAlert(AlertStyles.danger, ex.GetInnerException().Message, dismissable: true, animateIcon: true);
             }
 
-            return View(ClassRegVM);
+            return View(classRegVM);
         }
 
         // GET: Student/StudentReg/Edit/5
@@ -448,11 +448,9 @@ namespace TorteVan.Areas.Student.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult ChildDeleteConfirmed(int id)
         {
-            string Message = string.Empty;
+            string message = string.Empty;
             try
             {
-                var objSession = (StudentVM)Session[sskCrtdObj];
-
                 var classRegList = ((StudentVM)Session[sskCrtdObj]).ClassRegistrations;
                 var classReg = classRegList.FirstOrDefault(x => x.ClassRegID == id);
 
@@ -463,11 +461,11 @@ namespace TorteVan.Areas.Student.Controllers
             }
             catch (Exception ex)
             {
-                Message = ex.GetInnerException().Message;
-                this.AddAlert(AlertStyles.danger, Message, dismissable: true, animateIcon: true);
+                message = ex.GetInnerException().Message;
+                this.AddAlert(AlertStyles.danger, message, dismissable: true, animateIcon: true);
             }
             var url = "";
-            if (Message.IsBlank())
+            if (message.IsBlank())
             {
                 url = Url.Action("ChildIndex", new { isToEdit = true });
             }
@@ -475,7 +473,7 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 success = true,
                 url = url,
-                errorMsg = Message
+                errorMsg = message
             });
 
         }
@@ -789,8 +787,6 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 return HttpNotFound();
             }
-            var objSession = (ClassRegVM)Session[sskCrtdObj];
-
             return PartialView("_ChildPaymentEdit", studDet);
         }
 
@@ -848,11 +844,9 @@ namespace TorteVan.Areas.Student.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult ChildPaymentDeleteConfirmed(int id)
         {
-            string Message = string.Empty;
+            string message = string.Empty;
             try
             {
-                var objSession = (ClassRegVM)Session[sskCrtdObj];
-
                 var studDetList = ((ClassRegVM)Session[sskCrtdObj]).StudentPaymentDetails;
                 var studDet = studDetList.FirstOrDefault(x => x.StudPayDetailsID == id);
 
@@ -863,11 +857,11 @@ namespace TorteVan.Areas.Student.Controllers
             }
             catch (Exception ex)
             {
-                Message = ex.GetInnerException().Message;
-                this.AddAlert(AlertStyles.danger, Message, dismissable: true, animateIcon: true);
+                message = ex.GetInnerException().Message;
+                this.AddAlert(AlertStyles.danger, message, dismissable: true, animateIcon: true);
             }
             var url = "";
-            if (Message.IsBlank())
+            if (message.IsBlank())
             {
                 url = Url.Action("ChildPaymentIndex", new { isToEdit = true });
             }
@@ -875,19 +869,19 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 success = true,
                 url = url,
-                errorMsg = Message
+                errorMsg = message
             });
 
         }
 
         public ActionResult PrintInvoice(int id)
         {
-            var ClsReg = db.ClassRegistrations.Find(id);
-            if (ClsReg == null)
+            var classReg = db.ClassRegistrations.Find(id);
+            if (classReg == null)
             {
                 return HttpNotFound();
             }
-            var lstHdr = db.StudentPayments.Where(x => x.StudentID == ClsReg.StudentID && x.PaidDate == null && x.StudentPaymentDetails.Select(y => y.ClassRegID).ToList().Contains(ClsReg.ClassRegID)).ToList()
+            var lstHdr = db.StudentPayments.Where(x => x.StudentID == classReg.StudentID && x.PaidDate == null && x.StudentPaymentDetails.Select(y => y.ClassRegID).ToList().Contains(classReg.ClassRegID)).ToList()
                     .Select(x => new
                     {
                         StudPaymentID = x.StudPaymentID,
@@ -897,13 +891,13 @@ namespace TorteVan.Areas.Student.Controllers
                         Remark = x.Remark,
                         StudentName = $"{x.Student.Initials} {x.Student.FirstName} {x.Student.LastName}",
                         RFID = x.Student.RFID,
-                        ClassCode = ClsReg.Class.ClassCode,
-                        Type = ClsReg.Class.Type.ToEnumChar(),
-                        Category = ClsReg.Class.Category.ToEnumChar(),
-                        ClassDescription = ClsReg.Class.Description,
+                        ClassCode = classReg.Class.ClassCode,
+                        Type = classReg.Class.Type.ToEnumChar(),
+                        Category = classReg.Class.Category.ToEnumChar(),
+                        ClassDescription = classReg.Class.Description,
                         PaidDateTime = x.CreatedDate.ToString("yyyy-MM-dd"),
                     }).ToList();
-            var lstDet = ClsReg.StudentPaymentDetails.Where(y => !y.Paid && y.StudPaymentID == lstHdr.FirstOrDefault()?.StudPaymentID).ToList().Select(x => new
+            var lstDet = classReg.StudentPaymentDetails.Where(y => !y.Paid && y.StudPaymentID == lstHdr.FirstOrDefault()?.StudPaymentID).ToList().Select(x => new
             {
                 FeeType = x.Type.ToEnumChar(),
                 PaidMonth = x.PaidMonth.ToEnumChar(),
@@ -913,9 +907,9 @@ namespace TorteVan.Areas.Student.Controllers
             {
                 return HttpNotFound();
             }
-            var studnetPay = db.StudentPayments.Where(y => y.StudentID == ClsReg.StudentID && y.PaidDate == null && y.StudentPaymentDetails.Select(z => z.ClassRegID).ToList().Contains(ClsReg.ClassRegID)).FirstOrDefault();
-            studnetPay.PaidDate = DateTime.Now;
-            foreach (var item in studnetPay.StudentPaymentDetails)
+            var studentPay = db.StudentPayments.Where(y => y.StudentID == classReg.StudentID && y.PaidDate == null && y.StudentPaymentDetails.Select(z => z.ClassRegID).ToList().Contains(classReg.ClassRegID)).FirstOrDefault();
+            studentPay.PaidDate = DateTime.Now;
+            foreach (var item in studentPay.StudentPaymentDetails)
             {
                 item.Paid = true;
             }
@@ -950,11 +944,11 @@ namespace TorteVan.Areas.Student.Controllers
                 var classReg = db.ClassRegistrations.Find(classRegID);
                 if (classReg != null)
                 {
-                    if (type == 0)
+                    if (type == (int)StudentPaymentType.AdmissionFee)
                     {
                         fee = classReg.Class.AdmissionFee;
                     }
-                    else if (type == 1)
+                    else if (type == (int)StudentPaymentType.ClassFee)
                     {
                         fee = classReg.Class.MonthlyFee;
                     }

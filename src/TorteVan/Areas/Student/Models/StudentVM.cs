@@ -21,12 +21,11 @@ namespace TorteVan.Areas.Student.Models
 
             // Registrations are wrapped one by one in ClassRegVM, and FullName is built from the
             // three name parts, e.g. "A.B." + "John" + "Smith" gives "A.B. John Smith".
-            var studentMappings = new ObjMappings<Common.DB.Student, StudentVM>();
-            studentMappings.Add(x => x.ClassRegistrations
+            mappings = new ObjMappings<Common.DB.Student, StudentVM>();
+            mappings.Add(x => x.ClassRegistrations
                     .Select(y => new ClassRegVM(y))
                     .ToList(), x => x.ClassRegistrations);
-            studentMappings.Add(x => x.Initials + " " + x.FirstName + " " + x.LastName, x => x.FullName);
-            mappings = studentMappings;
+            mappings.Add(x => x.Initials + " " + x.FirstName + " " + x.LastName, x => x.FullName);
         }
 
         public ObjMappings<Common.DB.Student, StudentVM> mappings { get; set; }
